@@ -90,7 +90,7 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
 
-        public override string name { get => gameObject.name; set => gameObject.name = value; }
+        public override string name => gameObject.name;
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
 
@@ -172,7 +172,7 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene : IEquatable<Scene>
+    public struct Scene
     {
         internal Scene(string name, int handle)
         {
@@ -185,8 +185,7 @@ namespace UnityEngine.SceneManagement
 
         public static bool operator ==(Scene x, Scene y) => x.handle == y.handle;
         public static bool operator !=(Scene x, Scene y) => x.handle != y.handle;
-        public bool Equals(Scene other) => handle == other.handle;
-        public override bool Equals(object other) => other is Scene scene && Equals(scene);
+        public override bool Equals(object other) => other is Scene scene && handle == scene.handle;
         public override int GetHashCode() => handle;
     }
 
