@@ -30,7 +30,7 @@ namespace PhotonJoinFix
             internal PreservedView(PhotonView view)
             {
                 View = view;
-                SceneHandle = (int)view.gameObject.scene.handle;
+                SceneHandle = view.gameObject.scene.handle;
             }
         }
 
@@ -83,7 +83,7 @@ namespace PhotonJoinFix
             foreach (KeyValuePair<int, PreservedView> pair in Preserved)
             {
                 if (pair.Value.View == null ||
-                    pair.Value.SceneHandle == (int)scene.handle)
+                    pair.Value.SceneHandle == scene.handle)
                     stale.Add(pair.Key);
             }
             foreach (int viewID in stale)
